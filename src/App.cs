@@ -125,7 +125,7 @@ namespace Quavonix
                     if (v != null && answered == null)
                         answered = DateTime.UtcNow;
                     Wait decided = PageWait.Decide(DateTime.UtcNow, started, answered, Json.Get(v, "lastPage") as string);
-                    if (decided == Wait.More)
+                    if (decided == Wait.Waiting)
                         return;
                     timer.Dispose();
                     if (decided == Wait.OpenTab)
