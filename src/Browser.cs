@@ -84,7 +84,7 @@ namespace Quavonix
         public static void OpenPage(string url)
         {
             var chrome = Chrome();
-            if (chrome == null) { Open("https://page.example/?mac=no-chrome", null); return; }
+            if (chrome == null) { Open(Pages.NoChrome, null); return; }
             Open(chrome, url);
         }
 
