@@ -13,7 +13,7 @@ using Xunit;
 namespace Quavonix.Tests
 {
     // Each job through the program's own entry point. Mono's named mutex is private to its process, so the running
-    // copy is a thread of this one and every later launch runs on the test's thread.
+    // copy runs in this one, on a thread in a domain of its own, and every later launch on the test's thread.
     public class Jobs
     {
         static readonly string Root = Directory.CreateDirectory(
@@ -29,7 +29,7 @@ namespace Quavonix.Tests
             free.Stop();
             foreach (KeyValuePair<string, string> e in new Dictionary<string, string>
             {
-                ["HOME"] = Root, ["XDG_DATA_HOME"] = Path.Combine(Root, "data"), ["QUAVONIX_PORT"] = port,
+                ["XDG_DATA_HOME"] = Path.Combine(Root, "data"), ["QUAVONIX_PORT"] = port,
                 ["QUAVONIX_NO_BROWSER"] = "1", ["QUAVONIX_UPDATES"] = Staged,
             })
                 Environment.SetEnvironmentVariable(e.Key, e.Value);
@@ -84,14 +84,24 @@ namespace Quavonix.Tests
 
             public Runner(params string[] args)
             {
-                thread = new Thread(() => Code = domain.ExecuteAssembly(typeof(Command).Assembly.Location, args));
+                thread = new Thread(() =>
+                {
+                    try { Code = domain.ExecuteAssembly(typeof(Command).Assembly.Location, args); }
+                    catch (AppDomainUnloadedException) { }      // a failed test unloads it still running
+                });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
             }
 
             public bool Ended(int ms) { return thread.Join(ms); }
 
-            public void Dispose() { AppDomain.Unload(domain); }
+            // A domain can't be unloaded while its supervisor waits on a live companion: a failed test asks it to quit.
+            public void Dispose()
+            {
+                if (!Ended(0))
+                    Main("--quit");
+                AppDomain.Unload(domain);
+            }
         }
 
         // Up, with its companion answering through it.
