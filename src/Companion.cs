@@ -35,7 +35,7 @@ namespace Quavonix
                         return Json.Obj(Json.TryParse(body.ReadToEnd()));
                 }
             }
-            catch (Exception) { return null; }
+            catch (Exception x) { (x as WebException)?.Response?.Dispose(); return null; }
         }
 
         // 202s, 409s and 503s are answers rather than failures, so they come back as the code they were.
@@ -50,7 +50,8 @@ namespace Quavonix
             }
             catch (WebException x) when (x.Response is HttpWebResponse failed)
             {
-                return (int)failed.StatusCode;
+                using (failed)
+                    return (int)failed.StatusCode;
             }
             catch (Exception) { return 0; }
         }
