@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.ExceptionServices;
 using Microsoft.Win32;
 namespace Quavonix
 {

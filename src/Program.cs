@@ -1,13 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 namespace Quavonix
 {
     public enum Verb
