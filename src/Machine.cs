@@ -8,11 +8,10 @@ namespace Quavonix
         {
             try
             {
-                ushort machine, native;
-                // IsWow64Process2 reports the native machine even under emulation; its argument
-                // order puts it in the out variable named machine.
-                if (Native.IsWow64Process2(Native.GetCurrentProcess(), out native, out machine))
-                    return FirstRun.Arch(machine);
+                ushort process, native;
+                // IsWow64Process2 reports the native machine even under emulation.
+                if (Native.IsWow64Process2(Native.GetCurrentProcess(), out process, out native))
+                    return FirstRun.Arch(native);
             }
             catch (EntryPointNotFoundException) { }         // Windows 7, 8 and 8.1
             // Used when the call is missing or returns false.
