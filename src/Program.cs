@@ -76,16 +76,16 @@ namespace Quavonix
             // Status gives up after 30 seconds; everything else waits up to Longest.
             var deadline = DateTime.UtcNow + (cmd.Verb == Verb.Status ? TimeSpan.FromSeconds(30) : Longest);
             // MinValue makes the first pass ask at once; later asks come at least 5 seconds apart.
-            var quit = DateTime.MinValue;
-            int asked = 0;
+            var nextAsk = DateTime.MinValue;
+            int runnerPid = 0;
 
             while (DateTime.UtcNow < deadline)
             {
                 // Once a quit is acknowledged with a pid, asking stops and the loop only waits for
                 // the mutex.
-                if (asked == 0 && DateTime.UtcNow >= quit)
+                if (runnerPid == 0 && DateTime.UtcNow >= nextAsk)
                 {
-                    quit = DateTime.UtcNow.AddSeconds(5);
+                    nextAsk = DateTime.UtcNow.AddSeconds(5);
                     var answer = Pipe.Ask(cmd.ToLine(), 1_000);
                     if (answer != null)
                     {
@@ -93,8 +93,8 @@ namespace Quavonix
                         if (cmd.Verb == Verb.Quit)
                             if (Json.Get(Json.Obj(Json.TryParse(answer)), "pid") is long p)
                             {
-                                asked = (int)p;
-                                Log.Say("--quit: asked quavonix (pid " + asked + ") to quit");
+                                runnerPid = (int)p;
+                                Log.Say("--quit: asked quavonix (pid " + runnerPid + ") to quit");
                             }
                         // Any answer other than "quitting" means the runner took the command;
                         // "quitting" means it is ending, so keep waiting to take over.
@@ -110,7 +110,7 @@ namespace Quavonix
                     mutex.ReleaseMutex();
                     // The mutex can be free before the old process has fully exited; this waits up
                     // to 10 s for it.
-                    WaitGone(asked);
+                    WaitGone(runnerPid);
                     if (cmd.Verb == Verb.Status) { Console.Out.WriteLine(@"{""running"":false}"); return 1; }
                     return 0;
                 }
