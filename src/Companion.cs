@@ -69,9 +69,9 @@ namespace Quavonix
             request.ServicePoint.Expect100Continue = false;
             // The token is read on every request, so a new one is used without a restart. With
             // none, no Authorization header is sent.
-            string key = Places.ReadToken();
-            if (!string.IsNullOrEmpty(key))
-                request.Headers[HttpRequestHeader.Authorization] = "Bearer " + key;
+            string token = Places.ReadToken();
+            if (!string.IsNullOrEmpty(token))
+                request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             return request;
         }
     }

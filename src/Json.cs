@@ -204,13 +204,13 @@ namespace Quavonix
 
             Dictionary<string, object> Object(int depth)
             {
-                Dictionary<string, object> object_ = new Dictionary<string, object>(StringComparer.Ordinal);
+                Dictionary<string, object> members = new Dictionary<string, object>(StringComparer.Ordinal);
                 i++;
                 Space();
                 if (!End && s[i] == '}')
                 {
                     i++;
-                    return object_;
+                    return members;
                 }
                 while (true)
                 {
@@ -224,7 +224,7 @@ namespace Quavonix
                     i++;
                     Space();
                     // A repeated key keeps its last value.
-                    object_[key] = Value(depth + 1);
+                    members[key] = Value(depth + 1);
                     Space();
                     if (End)
                         throw Fail("unclosed object");
@@ -238,7 +238,7 @@ namespace Quavonix
                     if (s[i] == '}')
                     {
                         i++;
-                        return object_;
+                        return members;
                     }
                     throw Fail("',' or '}'");
                 }
