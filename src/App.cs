@@ -166,8 +166,8 @@ namespace Quavonix
                 case Verb.Status:
                     return Json.Write(new System.Collections.Generic.Dictionary<string, object>
                     {
-                        ["running"] = true, ["pid"] = (long)Process.GetCurrentProcess().Id,
-                        ["child"] = companion.ChildPid == 0 ? null : (object)(long)companion.ChildPid,
+                        ["running"] = true, ["pid"] = Process.GetCurrentProcess().Id,
+                        ["child"] = companion.ChildPid == 0 ? null : (object)companion.ChildPid,
                         ["loginItem"] = LoginItem.State(), ["line"] = status, ["version"] = mine.ToString(3),
                         ["quitting"] = quitting,
                     });
@@ -175,7 +175,7 @@ namespace Quavonix
                     if (!quitting) Log.Say("asked to quit (--quit)");
                     Quit();
                     return Json.Write(new System.Collections.Generic.Dictionary<string, object>
-                        { ["pid"] = (long)Process.GetCurrentProcess().Id });
+                        { ["pid"] = Process.GetCurrentProcess().Id });
             }
             // Status and Quit are still answered while quitting. Anything else is refused then, so
             // nothing new opens on the way out.
