@@ -39,14 +39,14 @@ namespace Quavonix
             Log.Say("quavonix " + mine.ToString(3) + " started" + (first.Args.Length > 0 ? " (" + first.ToLine() + ")" : "")
                 + (restarted ? " after an update" : ""));
 
-            bool first_ever = first.Verb == Verb.Open && !restarted;
-            if (first_ever || first.Verb == Verb.Link)
+            bool firstEver = first.Verb == Verb.Open && !restarted;
+            if (firstEver || first.Verb == Verb.Link)
                 LoginItem.Register();
             string item = LoginItem.State();
             Places.NoteFirstRun(new System.Collections.Generic.Dictionary<string, object>
             {
                 ["loginItem"] = item, ["arch"] = Machine.Arch(),
-            }, first_ever);
+            }, firstEver);
 
             StartCompanion();
             Pipe.Serve(Answer);
@@ -73,7 +73,7 @@ namespace Quavonix
             Poll();
 
             if (first.Verb == Verb.Link) Follow(first.Link);
-            else if (first_ever)
+            else if (firstEver)
             {
                 if (item == "requires-approval")
                 {
